@@ -839,13 +839,11 @@ namespace Syrofen.Water.OPCResultsPublishing
                 // Remove the items that are not on the OPC server
                 for (int i = invalidSigArray.Length - 1; i >= 0; i--)
                 {
-                    // Walking backwards keeps the remaining indices stable while removing. The
-                    // loop removes positions 0 through count minus 1, not the positions stored in
-                    // invalidSigArray. For example, with 3 invalid entries, positions 2, 1 and 0
-                    // are removed.
-                    signalNames.RemoveAt(i);
-                    signalVarTypes.RemoveAt(i);
-                    signalValues.RemoveAt(i);
+                    // The invalid indices come ascending, so walking backwards keeps the positions
+                    // still to be removed stable.
+                    signalNames.RemoveAt(invalidSigArray[i]);
+                    signalVarTypes.RemoveAt(invalidSigArray[i]);
+                    signalValues.RemoveAt(invalidSigArray[i]);
                 }
             }
 

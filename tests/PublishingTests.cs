@@ -77,6 +77,22 @@ namespace Syrofen.Water.OPCResultsPublishing.Tests
         }
 
         [Fact]
+        public void PublishTimeStep_TagMissingOnTheServer_WritesTheOtherTags()
+        {
+            OPCServer server = OPCServer.Start(Environment.MachineName, SampleModel.ServerName);
+            server.AddTag("J-1.Pressure", VarEnum.VT_R8);
+            server.AddTag("PMP-1.Status", VarEnum.VT_BOOL);
+            server.AddTag("Model.DateTime", VarEnum.VT_BSTR);
+
+            OPCResultsPublisher.Instance.PublishTimeStep(Model.DataSet, Model.ScenarioID, 0);
+
+            Assert.Equal(49.7817, (double)server.Tag("J-1.Pressure").Value, 4);
+            Assert.Equal(true, server.Tag("PMP-1.Status").Value);
+            Assert.Equal(TimeText(0), server.Tag("Model.DateTime").Value);
+            Assert.Contains("INFO: " + TextManager.Current["OPCPublisherSignalsPublished", new[] { "3", TimeText(0) }], Log);
+        }
+
+        [Fact]
         public void PublishTimeStep_ServerNotRunning_LogsTheOpenConnectionError()
         {
             ((Field)Model.DataSources.SupportElementField("SCADAConnectSimulator_Server")).SetValue(Model.DataSourceID, "Stopped.OPCServer");
