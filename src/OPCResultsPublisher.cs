@@ -465,8 +465,6 @@ namespace Syrofen.Water.OPCResultsPublishing
                         return true;
                     }
                     break;
-                // VariableSpeedPump is accepted here, but ValidateElementTypeForPublishing does
-                // not list it, so IsValid rejects that type before reaching this check.
                 case PublishedAttributeType.PumpSpeed:
                 case PublishedAttributeType.PumpStatus:
                 case PublishedAttributeType.PumpFlow:
@@ -544,6 +542,7 @@ namespace Syrofen.Water.OPCResultsPublishing
             switch (domainElementTypeID)
             {
                 case (int)StandardDomainElementTypes.Pump:
+                case (int)StandardDomainElementTypes.VariableSpeedPump:
                 case (int)StandardDomainElementTypes.FlowControlValve:
                 case (int)StandardDomainElementTypes.GeneralPurposeValve:
                 case (int)StandardDomainElementTypes.PressureBreakerValve:

@@ -94,5 +94,17 @@ namespace Syrofen.Water.OPCResultsPublishing.Tests
             Assert.Equal(messageKey == null ? string.Empty : "ERROR: " + TextManager.Current[messageKey, args], Log.Trim());
         }
 
+        [Fact]
+        public void IsValid_VariableSpeedPumpSpeed_IsValidAndPublishes()
+        {
+            int pumpID = Model.AddElement(StandardDomainElementTypes.VariableSpeedPump, true);
+            Model.AddResults("IdahoPumpResults", "IdahoPumpResults_ResultRelativeSpeed", new ResultField("Relative Speed"), pumpID, 0.9, 0.85);
+            Model.AddPublishingRecord(true, pumpID, PublishedAttributeType.PumpSpeed, "VSP-1.Speed");
+            Model.Server.AddTag("VSP-1.Speed", VarEnum.VT_R8);
+
+            OPCResultsPublisher.Instance.PublishTimeStep(Model.DataSet, Model.ScenarioID, 1);
+
+            Assert.Equal(0.85, Model.Server.Tag("VSP-1.Speed").Value);
+        }
     }
 }
