@@ -181,6 +181,12 @@ namespace Syrofen.Water.OPCResultsPublishing
         {
             string unitFieldName = string.Empty;
 
+            // Empty or missing notes carry no unit.
+            if (string.IsNullOrEmpty(xml))
+            {
+                return unitFieldName;
+            }
+
             XmlDocument xml1 = new XmlDocument();
             // Setting a null resolver stops external entities in member notes from being fetched
             // while parsing.
@@ -188,10 +194,10 @@ namespace Syrofen.Water.OPCResultsPublishing
             xml1.LoadXml(xml);
 
             // Only the first child node is checked. Notes that start with a declaration or
-            // comment, or are not an OPCFieldData element, give an empty name. Empty or malformed
-            // notes make LoadXml throw.
+            // comment, or are not an OPCFieldData element, give an empty name. Malformed notes
+            // make LoadXml throw.
             XmlElement de = xml1.FirstChild as global::System.Xml.XmlElement;
-            if (de.Name == "OPCFieldData" &&
+            if (de != null && de.Name == "OPCFieldData" &&
                 de.HasAttribute("StorageUnitFieldName"))
             {
                 return de.Attributes["StorageUnitFieldName"].Value;

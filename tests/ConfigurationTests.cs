@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using Syrofen.Domain;
 using Syrofen.SCADA.Domain.OPC;
 using Syrofen.Support;
+using Syrofen.Support.Support;
 using Syrofen.Support.Units;
 using Xunit;
 
@@ -69,6 +70,24 @@ namespace Syrofen.Water.OPCResultsPublishing.Tests
             Assert.Equal(49.7817, (double)items[0].ReadResultValue(Model.ScenarioID, 0), 4);
             Assert.Contains("ERROR: " + TextManager.Current["OPCPublisherMissingOpcTag", new[] { Model.PipeID.ToString() }], Log);
             Assert.Contains("ERROR: ValidateResultAttributeForElementType for Attribute Type DateTime not implemented", Log);
+        }
+
+        [Theory]
+        [InlineData("")]
+        [InlineData("<?xml version=\"1.0\"?><OPCFieldData/>")]
+        [InlineData("<!-- no unit --><OPCFieldData/>")]
+        public void ReadPublishingConfiguration_MemberNotesWithNoLeadingUnitElement_GiveTheRecordWithNoUnit(string notes)
+        {
+            var attributeField = new EnumeratedField();
+            attributeField.FieldType.AddMember((int)PublishedAttributeType.PumpStatus, notes);
+            Model.PublishingRecords.AddField("PublishedAttributeType", attributeField);
+            Model.AddPublishingRecord(true, Model.PumpID, PublishedAttributeType.PumpStatus, "PMP-1.Status");
+            var config = new OPCPublishingConfiguration(Model.DataSet);
+
+            var item = Assert.Single(config.ReadPublishingConfiguration(config.ReadOPCDataSource()));
+
+            Assert.Equal("PMP-1.Status", item.OPCTagName);
+            Assert.Same(Unit.None, item.PublishingUnit);
         }
 
         [Theory]
