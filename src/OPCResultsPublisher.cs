@@ -706,9 +706,13 @@ namespace Syrofen.Water.OPCResultsPublishing
             }
 
             // Nothing is cached on this path, so the data source and its connection are read again
-            // on every call.
+            // on every call, and the connection is closed after it.
             OPCDataSource scadaDataSource = null;
             PublishTimeStep(null, domainDataSet, ref scadaDataSource, scenarioID, timeStepIndex);
+            if (scadaDataSource != null && scadaDataSource.Connection.IsOpen)
+            {
+                scadaDataSource.Connection.Close();
+            }
         }
 
         private void PublishTimeStep(IDomainApplicationModel applicationModel,
