@@ -58,7 +58,7 @@ namespace Syrofen.Water.OPCResultsPublishing
                 object outValue = ResultField.GetValue(TargetElementID, scenarioID, currentTimeStepIndex);
 
                 // Convert the result value if needed before publishing
-                if (StorageUnit != Unit.None && StorageUnit != PublishingUnit && PublishingUnit != Unit.None)
+                if (outValue != null && StorageUnit != Unit.None && StorageUnit != PublishingUnit && PublishingUnit != Unit.None)
                 {
                     // Conversion only happens when both units are known and differ. The value is
                     // forced to double, so the boxed type handed to OPC changes from whatever the

@@ -103,17 +103,19 @@ namespace Syrofen.Water.OPCResultsPublishing.Tests
             Assert.All(Model.Server.Tags, tag => Assert.Null(tag.Value));
         }
 
-        [Fact]
-        public void PublishTimeStep_NoStoredResult_LogsItAsNotAvailable()
+        [Theory]
+        [InlineData(StandardDomainElementTypes.Pump, PublishedAttributeType.PumpStatus, VarEnum.VT_BOOL, "Is Open")]
+        [InlineData(StandardDomainElementTypes.Junction, PublishedAttributeType.NodePressure, VarEnum.VT_R8, "Pressure")]
+        public void PublishTimeStep_NoStoredResult_LogsItAsNotAvailable(StandardDomainElementTypes elementType, PublishedAttributeType attribute, VarEnum varType, string label)
         {
-            int pumpID = Model.AddElement(StandardDomainElementTypes.Pump, true);
-            Model.AddPublishingRecord(true, pumpID, PublishedAttributeType.PumpStatus, "PMP-2.Status");
-            Model.Server.AddTag("PMP-2.Status", VarEnum.VT_BOOL);
+            int elementID = Model.AddElement(elementType, true);
+            Model.AddPublishingRecord(true, elementID, attribute, "Element-2");
+            Model.Server.AddTag("Element-2", varType);
 
             OPCResultsPublisher.Instance.PublishTimeStep(Model.DataSet, Model.ScenarioID, 0);
 
-            Assert.Contains("ERROR: " + TextManager.Current["OPCPublisherResultNotAvailable", new[] { "Is Open", pumpID.ToString() }], Log);
-            Assert.Null(TagValue("PMP-2.Status"));
+            Assert.Contains("ERROR: " + TextManager.Current["OPCPublisherResultNotAvailable", new[] { label, elementID.ToString() }], Log);
+            Assert.Null(TagValue("Element-2"));
             Assert.Equal(49.7817, (double)TagValue("J-1.Pressure"), 4);
         }
 
