@@ -113,11 +113,9 @@ namespace Syrofen.Water.OPCResultsPublishing
                 {
                     int theID = theIDList[idIndex];
 
-                    // The field name says Enabled but the variable is called disabled. A record is
-                    // skipped when the value is false, so only records with the field set to true
-                    // are published.
-                    bool disabled = (bool)supportManager.SupportElementField("OPCPublishingResult_Enabled").GetValue(theID );
-                    if (disabled == false)
+                    // Only records with the Enabled field set to true are published.
+                    bool enabled = (bool)supportManager.SupportElementField("OPCPublishingResult_Enabled").GetValue(theID);
+                    if (enabled == false)
                     {
                         continue;
                     }
