@@ -63,10 +63,10 @@ namespace Syrofen.Water.OPCResultsPublishing
             try
             {
 
-                bool useLocalData = (bool)serverTypeField.GetValue(dataSourceID);
+                bool useLocalMachine = (bool)serverTypeField.GetValue(dataSourceID);
 
                 // When the flag is false, uncServerName stays an empty string.
-                if (useLocalData == true)
+                if (useLocalMachine == true)
                 {
                     // assume local machine because UseLocalMachine = true
                     uncServerName = (string)dsSupportManager.SupportElementField("SCADAConnectSimulator_ComputerName").GetValue(dataSourceID);
@@ -93,7 +93,7 @@ namespace Syrofen.Water.OPCResultsPublishing
         /// was still present at the time of request.  If the target element or OPC connection is deleted during
         /// the publishing event, the record could still throw an InvalidRecordIndexException and need to be trapped.
         /// </returns>
-        public List<OPCPublishingItem> ReadPublishingConfiguration(OPCDataSource opcDataConnection)
+        public List<OPCPublishingItem> ReadPublishingConfiguration(OPCDataSource opcDataSource)
         {
             ISupportElementManager supportManager = DomainDataSet.SupportElementManager((int)StandardDomainSupportTypes.OPCDataSource);
 
@@ -132,20 +132,20 @@ namespace Syrofen.Water.OPCResultsPublishing
                     }
 
                     // Target result attribute
-                    Support.IField resultField = supportManager.SupportElementField("PublishedAttributeType");
-                    PublishedAttributeType resultAttribute = (PublishedAttributeType)resultField.GetValue(theID);
+                    Support.IField publishedAttributeTypeField = supportManager.SupportElementField("PublishedAttributeType");
+                    PublishedAttributeType resultAttribute = (PublishedAttributeType)publishedAttributeTypeField.GetValue(theID);
 
                     // OPC tag to pubish the result to
                     string tagName = (string)supportManager.SupportElementField("OPCPublishingResult_Tag").GetValue(theID);
 
                     // Get publishing unit for this result field from the OPC data source
-                    Unit fieldUnit = GetPublishingUnitFromOPCConnection((IEnumeratedField)resultField, resultAttribute, opcDataConnection.ID);
+                    Unit fieldUnit = GetPublishingUnitFromOPCConnection((IEnumeratedField)publishedAttributeTypeField, resultAttribute, opcDataSource.ID);
 
                     // The same data source is passed to every item. Its ID also chooses which data
                     // source record the publishing units are read from.
                     var item = new OPCPublishingItem(DomainDataSet,
                                                      targetElementID,
-                                                     opcDataConnection,
+                                                     opcDataSource,
                                                      tagName,
                                                      resultAttribute,
                                                      fieldUnit);
@@ -175,7 +175,7 @@ namespace Syrofen.Water.OPCResultsPublishing
         /// </summary>
         /// <param name="xml">XML to parse</param>
         /// <returns>The units name of the unit the stored value is in from the OPC database perspective</returns>
-        private static string GetOPCStorageUnit(string xml)
+        private static string GetOPCStorageUnitFieldName(string xml)
         {
             string unitFieldName = string.Empty;
 
@@ -185,16 +185,16 @@ namespace Syrofen.Water.OPCResultsPublishing
                 return unitFieldName;
             }
 
-            XmlDocument xml1 = new XmlDocument();
+            XmlDocument notesDocument = new XmlDocument();
             // Setting a null resolver stops external entities in member notes from being fetched
             // while parsing.
-            xml1.XmlResolver = null;
-            xml1.LoadXml(xml);
+            notesDocument.XmlResolver = null;
+            notesDocument.LoadXml(xml);
 
             // Only the first child node is checked. Notes that start with a declaration or
             // comment, or are not an OPCFieldData element, give an empty name. Malformed notes
             // make LoadXml throw.
-            XmlElement de = xml1.FirstChild as global::System.Xml.XmlElement;
+            XmlElement de = notesDocument.FirstChild as global::System.Xml.XmlElement;
             if (de != null && de.Name == "OPCFieldData" &&
                 de.HasAttribute("StorageUnitFieldName"))
             {
@@ -231,7 +231,7 @@ namespace Syrofen.Water.OPCResultsPublishing
             }
 
 
-            String storageUnitFieldname = GetOPCStorageUnit(foundMember.Notes);
+            String storageUnitFieldname = GetOPCStorageUnitFieldName(foundMember.Notes);
 
             // An empty name means no unit. ReadResultValue then publishes the stored value without
             // converting it.
