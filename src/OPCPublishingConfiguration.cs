@@ -194,7 +194,7 @@ namespace Syrofen.Water.OPCResultsPublishing
             // Only the first child node is checked. Notes that start with a declaration or
             // comment, or are not an OPCFieldData element, give an empty name. Malformed notes
             // make LoadXml throw.
-            XmlElement de = notesDocument.FirstChild as global::System.Xml.XmlElement;
+            XmlElement de = notesDocument.FirstChild as XmlElement;
             if (de != null && de.Name == "OPCFieldData" &&
                 de.HasAttribute("StorageUnitFieldName"))
             {
@@ -244,7 +244,7 @@ namespace Syrofen.Water.OPCResultsPublishing
             // The member notes name a field on the data source record that holds a unit index.
             // That index is then resolved to the publishing unit.
             Support.Units.UnitConversionManager.UnitIndex elementStoreUnits =
-                (Support.Units.UnitConversionManager.UnitIndex)Convert.ToInt32((DomainDataSet.SupportElementManager((int)StandardDomainSupportTypes.DataSource).SupportElementField(storageUnitFieldname).GetValue(opcScadaSourceID)));
+                (Support.Units.UnitConversionManager.UnitIndex)Convert.ToInt32(DomainDataSet.SupportElementManager((int)StandardDomainSupportTypes.DataSource).SupportElementField(storageUnitFieldname).GetValue(opcScadaSourceID));
 
             return UnitConversionManager.Current.UnitAt(elementStoreUnits);
         }

@@ -570,10 +570,10 @@ namespace Syrofen.Water.OPCResultsPublishing
         private PublishedAttributeType m_attributeType;
         private OPCDataSource m_opcSource;
         private string m_opcTagName;
-        private Syrofen.Domain.IResultTimeVariantField m_resultField;
+        private IResultTimeVariantField m_resultField;
         private VarEnum m_signalVarType;
-        private Syrofen.Support.Units.Unit m_storageUnit;
-        private Syrofen.Support.Units.Unit m_publishingUnit;
+        private Unit m_storageUnit;
+        private Unit m_publishingUnit;
         #endregion
 
         private IDomainDataSet DomainDataSet { get { return m_domainDataSet; } }
