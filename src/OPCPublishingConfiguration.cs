@@ -5,7 +5,6 @@ using System.Xml;
 
 using Syrofen.Support.Support;
 using Syrofen.Domain;
-using Syrofen.Framework.Tasks;
 using Syrofen.SCADA.Domain;
 using Syrofen.SCADA.Domain.OPC;
 using Syrofen.Support.Units;

@@ -65,13 +65,3 @@ namespace Syrofen.Framework.Application
         public static readonly Guid ScadaPublishingOnTimeStepChange = new Guid("5c0b7d3e-2f41-4a8e-9b6d-71e3a0c4f812");
     }
 }
-
-namespace Syrofen.Framework.Tasks
-{
-    /// <summary>
-    /// The component names this namespace but uses nothing in it; this type only makes it exist.
-    /// </summary>
-    internal static class TasksNamespace
-    {
-    }
-}
