@@ -72,9 +72,7 @@ namespace Syrofen.Water.OPCResultsPublishing
                 }
 
                 // Get the data source connection object
-                OPCDataSource opcDataSource = (OPCDataSource)OPCScadaFactory.NewOPCDataSourceWithAsyncWriting(uncServerName, serverName, dataSourceID);
-
-                return opcDataSource;
+                return (OPCDataSource)OPCScadaFactory.NewOPCDataSourceWithAsyncWriting(uncServerName, serverName, dataSourceID);
             }
             catch
             {

@@ -63,9 +63,7 @@ namespace Syrofen.Water.OPCResultsPublishing
                     // Conversion only happens when both units are known and differ. The value is
                     // forced to double, so the boxed type handed to OPC changes from whatever the
                     // field returned to double.
-                    double dValue = Convert.ToDouble(outValue);
-                    dValue = PublishingUnit.ConvertFrom(dValue, StorageUnit);
-                    outValue = dValue;
+                    outValue = PublishingUnit.ConvertFrom(Convert.ToDouble(outValue), StorageUnit);
                 }
                 // Any NaN here is left as it is; the publisher rejects NaN values before writing.
                 return outValue;
