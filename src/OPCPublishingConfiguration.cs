@@ -171,7 +171,7 @@ namespace Syrofen.Water.OPCResultsPublishing
         /// the result value recieved from the Database
         /// </summary>
         /// <param name="xml">XML to parse</param>
-        /// <returns>The units name of the unit the stored value is in from the OPC database perspective</returns>
+        /// <returns>The name of the data source field that holds the publishing unit, or an empty string</returns>
         private static string GetOPCStorageUnitFieldName(string xml)
         {
             string unitFieldName = string.Empty;
